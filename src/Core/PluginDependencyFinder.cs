@@ -1,0 +1,21 @@
+using BepInEx;
+using BepInEx.Bootstrap;
+using System.Linq;
+
+namespace CharacterProgressionMod.Core;
+
+internal static class PluginDependencyFinder
+{
+    /// <summary>
+    /// True when any loaded plugin's GUID matches exactly (case-sensitive); false when none does.
+    /// </summary>
+    public static bool CanFind(string pluginGuid)
+    {
+        return (from x in Chainloader.PluginInfos.Values where x.Metadata.GUID == pluginGuid select x).Any();
+    }
+
+    public static class Guids
+    {
+        public const string SmoothbrainsJewelcrafting = "org.bepinex.plugins.jewelcrafting";
+    }
+}

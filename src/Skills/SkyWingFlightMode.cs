@@ -1,0 +1,21 @@
+using CharacterProgressionMod.Core;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace CharacterProgressionMod.Skills
+{
+    /// <summary>
+    /// The phases of the SkyWings flight, from hidden through to folding.
+    /// </summary>
+    internal enum SkyWingFlightMode
+    {
+        Hidden,
+        Takeoff,
+        Hover,
+        Flight,
+        Climb,
+        Glide,
+        Descent,
+        Folding
+    }
+}

@@ -151,5 +151,70 @@ namespace CharacterProgressionMod.Core
                 }
             }
         }
+
+        /// <summary>
+        /// Jotunn's result is kept when it has one. Otherwise the command is created through the
+        /// constructor that the game has, each parameter filled from the Jotunn command by its name
+        /// or type, and the rest left at their defaults.
+        /// </summary>
+        private static void CreateCommand(ConsoleCommand __0, ref Terminal.ConsoleCommand __result)
+        {
+            if (__result != null || __0 == null)
+            {
+                return;
+            }
+
+            ConsoleCommand command = __0;
+            ConstructorInfo constructor = typeof(Terminal.ConsoleCommand).GetConstructors()
+                .FirstOrDefault(candidate => candidate.GetParameters().Length >= 3);
+            if (constructor == null)
+            {
+                return;
+            }
+
+            object[] arguments = constructor.GetParameters()
+                .Select(parameter => CommandArgument(parameter, command))
+                .ToArray();
+            __result = (Terminal.ConsoleCommand)constructor.Invoke(arguments);
+        }
+
+        private static object CommandArgument(ParameterInfo parameter, ConsoleCommand command)
+        {
+            // The console passes the whole line; Jotunn commands take the words after the name.
+            string[] Words(Terminal.ConsoleEventArgs args) => args.Args.Skip(1).ToArray();
+            switch (parameter.Name)
+            {
+                case "command": return command.Name;
+                case "description": return command.Help;
+                case "isCheat": return command.IsCheat;
+                case "isNetwork": return command.IsNetwork;
+                case "onlyServer": return command.OnlyServer;
+                case "isSecret": return command.IsSecret;
+                case "onlyAdmin": return command.OnlyAdmin;
+            }
+
+            if (parameter.ParameterType == typeof(Terminal.ConsoleEventFailable))
+            {
+                return new Terminal.ConsoleEventFailable(args =>
+                {
+                    command.Run(Words(args));
+                    return true;
+                });
+            }
+
+            if (parameter.ParameterType == typeof(Terminal.ConsoleEvent))
+            {
+                return new Terminal.ConsoleEvent(args => command.Run(Words(args)));
+            }
+
+            if (parameter.ParameterType == typeof(Terminal.ConsoleOptionsFetcher))
+            {
+                return new Terminal.ConsoleOptionsFetcher(command.CommandOptionList);
+            }
+
+            return parameter.HasDefaultValue
+                ? parameter.DefaultValue
+                : parameter.ParameterType.IsValueType ? Activator.CreateInstance(parameter.ParameterType) : null;
+        }
     }
 }

@@ -80,7 +80,7 @@ namespace CharacterProgressionMod.Skills
             if (!active)
             {
                 Unfold = TransitionStartUnfold * (1f - Smooth(Age / FoldDuration));
-                Mode = Unfold > 0f ? SkyWingFlightMode.Folding : SkyWingFlightMode.Idle;
+                Mode = Unfold > 0f ? SkyWingFlightMode.Folding : SkyWingFlightMode.Hidden;
                 return;
             }
 

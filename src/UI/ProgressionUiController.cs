@@ -44,7 +44,8 @@ namespace CharacterProgressionMod.UI
         private void OnDestroy()
         {
             if (Instance == this) Instance = null;
-            if (_skills != null) _skills.CombatEffectRequested -= SkillVisualEffects.Play;
+            // A plain null check, so the handler is also removed when the player went first.
+            if (_skills is not null) _skills.CombatEffectRequested -= SkillVisualEffects.Play;
         }
 
         public void Initialize(Player player)

@@ -608,7 +608,12 @@ namespace UnityEngine
 
         internal static void Wake(Component component)
         {
-            if (!(component is Behaviour behaviour) || behaviour._awoken) return;
+            if (!(component is Behaviour behaviour))
+            {
+                Call(component, "Awake");
+                return;
+            }
+            if (behaviour._awoken) return;
             behaviour._awoken = true;
             Call(behaviour, "Awake");
             if (behaviour.enabled && !behaviour._destroyed && behaviour.gameObject.activeInHierarchy) Enable(behaviour);

@@ -258,14 +258,15 @@ public class Tameable : MonoBehaviour
         if (m_nview != null) m_nview.InvokeRPC("Command", user.GetZDOID(), message);
     }
 
-    // The commanding player becomes the follow target.
+    // A command toggles: a following tame stays (follows nobody), otherwise the commanding player becomes its target.
     private void RPC_Command(long sender, ZDOID characterID, bool message)
     {
         GameObject found = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(characterID) : null;
         Player player = found != null ? found.GetComponent<Player>() : null;
         if (player == null) return;
         if (m_monsterAI == null) m_monsterAI = GetComponent<MonsterAI>();
-        if (m_monsterAI != null) m_monsterAI.SetFollowTarget(player.gameObject);
-        m_nview.GetZDO().Set(ZDOVars.s_follow, player.GetPlayerName());
+        bool stay = m_monsterAI != null && m_monsterAI.GetFollowTarget() != null;
+        if (m_monsterAI != null) m_monsterAI.SetFollowTarget(stay ? null : player.gameObject);
+        m_nview.GetZDO().Set(ZDOVars.s_follow, stay ? "" : player.GetPlayerName());
     }
 }

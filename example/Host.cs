@@ -17,7 +17,6 @@ namespace CharacterProgressionMod.Example
         public Host(string playerName = "Player")
         {
             FrameLoop.Reset();
-            Chainloader.PluginInfos.Clear();
             new GameObject("Console").AddComponent<Console>();
             new GameObject("Hud").AddComponent<Hud>();
             new GameObject("MessageHud").AddComponent<MessageHud>();

@@ -16,9 +16,7 @@ namespace CharacterProgressionMod.Tests
         public void StartWarnsOfTheLegacyPluginAndDestroyUndoesPatchesAndSync()
         {
             // The chainloader has loaded the legacy plugin before this one.
-            var harmony = new Harmony("tests.legacy");
-            harmony.Patch(AccessTools.Method(typeof(Chainloader), nameof(Chainloader.LoadPlugin)),
-                prefix: new HarmonyMethod(typeof(BridgeTests), nameof(ListLegacyPlugin)));
+            Chainloader.PluginInfos["dk.tordaro.LevelingSystem"] = new BepInEx.PluginInfo();
             string log;
             Example.Host host;
             try
@@ -27,7 +25,7 @@ namespace CharacterProgressionMod.Tests
             }
             finally
             {
-                harmony.UnpatchSelf();
+                Chainloader.PluginInfos.Remove("dk.tordaro.LevelingSystem");
             }
 
             using (host)
@@ -79,9 +77,6 @@ namespace CharacterProgressionMod.Tests
                 Assert.Equal(new[] { everywhere, own }, table.m_availablePiecesByCategory[(int)custom]);
             }
         }
-
-        private static void ListLegacyPlugin() =>
-            Chainloader.PluginInfos["dk.tordaro.LevelingSystem"] = new BepInEx.PluginInfo();
 
         private static string Logged(System.Func<Example.Host> start, out Example.Host host)
         {

@@ -33,6 +33,7 @@ namespace CharacterProgressionMod.Tests
             Assert.Null(menu.Find("Offensive/Skill Card Mining"));
             Transform vitality = menu.Find("Core/Skill Card Vitality");
             Transform regen = menu.Find("Core/Skill Card HealthRegen");
+            Assert.All(menu.GetComponentsInChildren<SkillCardView>(true), card => Assert.NotNull(card.transform.Find("Skill Icon").GetComponent<Image>().sprite));
 
             // Shift moves ten ranks, as far as the points go.
             Input.SetKey(KeyCode.LeftShift, true);

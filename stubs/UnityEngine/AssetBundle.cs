@@ -1,4 +1,4 @@
-// Stand-in for Unity's AssetBundle. A stand-in bundle file is plain text listing one asset name per line; each listed
+// Stand-in for Unity's AssetBundle. A stand-in bundle file is plain text listing one asset name per line (lines starting with # are comments); each listed
 // name loads as a blank placeholder (an inactive GameObject, a blank Texture2D, a Sprite over one), others as null.
 using System;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ namespace UnityEngine
         {
             using (var reader = new StreamReader(stream))
             {
-                string[] names = reader.ReadToEnd().Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
+                string[] names = reader.ReadToEnd().Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0 && !line.StartsWith("#")).ToArray();
                 return new AssetBundle(names);
             }
         }

@@ -22,8 +22,8 @@ namespace CharacterProgressionMod
 			}
 			bool IsInteger(string value)
 			{
-				// Digits only, so a minus sign makes a plain value or key invalid.
-				return value.All(char.IsDigit);
+				// Digits only, so a minus sign or an empty part makes a plain value or key invalid.
+				return value.Length > 0 && value.All(char.IsDigit);
 			}
 			bool IsPercentage(string value)
 			{
@@ -43,7 +43,7 @@ namespace CharacterProgressionMod
 						var value = components[1];
 						bool isValuePercentage = false;
 						int modifierValue;
-						if (IsPercentage(value))
+						if (IsPercentage(value) && IsInteger(value.TrimEnd('%')))
 						{
 							value = value.TrimEnd('%');
 							modifierValue = int.Parse(value, NumberStyles.Integer);
@@ -98,7 +98,7 @@ namespace CharacterProgressionMod
 				{
 					// Percentages apply to the old maximum, not cumulatively, and round up. For
 					// example, 100 with "10%" and "5" gives 100 + 10 + 5 = 115.
-					newMaxExperience += Mathf.CeilToInt((float)oldMaxExperience * ((float)key.Value / 100f));
+					newMaxExperience += (int)Math.Ceiling((double)oldMaxExperience * key.Value / 100d);
 				}
 				else
 				{

@@ -86,6 +86,12 @@ namespace CharacterProgressionMod.Tests
             Assert.Equal(100, level.GetExperienceForNextLevel());
             host.Tick();
             Assert.Equal(new[] { 200, 220, 258, 302, 353 }, Steps(level, 5));
+            // A share is exact before it rounds up (15% of 100 is 15); empty parts and percentages of
+            // no number are skipped.
+            PluginRuntime.Config.InitialMaxExperience.Value = 100;
+            PluginRuntime.Config.MaxExperienceModifierFormula.Value = "1=15%; 75=; =5; 80=[10,,x%]; 90=x%; 95=%";
+            host.Tick();
+            Assert.Equal(new[] { 100, 115, 133, 153, 176 }, Steps(level, 5));
 
             host.Run("set_level me 50");
             PluginRuntime.Config.MaxLevel.Value = 20;
@@ -123,7 +129,8 @@ namespace CharacterProgressionMod.Tests
 
             string edited = File.ReadAllText(file)
                 .Replace("SkillPointsPerLevel = 1", "SkillPointsPerLevel = 2.5")
-                .Replace("AllowSkillRefunds = true", "AllowSkillRefunds = false");
+                .Replace("AllowSkillRefunds = true", "AllowSkillRefunds = false")
+                .Replace("MaxExperienceModifierFormula = 1=10%;50=5%", "MaxExperienceModifierFormula = 1=10%;50=5%;75=");
             int critical = edited.IndexOf("[Skill CriticalDamage]", StringComparison.Ordinal);
             int enabled = edited.IndexOf("Enabled = true", critical, StringComparison.Ordinal);
             File.WriteAllText(file, edited.Remove(enabled, "Enabled = true".Length).Insert(enabled, "Enabled = false"));
@@ -131,8 +138,9 @@ namespace CharacterProgressionMod.Tests
             using (var host = Plugin.Start(keepConfig: true))
             {
                 PlayerSkillProgression skills = host.LocalPlayer.GetComponent<PlayerSkillProgression>();
-                host.Run("set_level me 2");
+                Assert.Contains("Requested level 2 for Player.", host.Run("set_level me 2"));
                 Assert.Equal(5, skills.GetAvailablePoints());
+                Assert.Equal(new[] { 100, 110, 121 }, Steps(host.LocalPlayer.GetComponent<PlayerLevelProgression>(), 3));
                 Assert.Equal(2, skills.TryAddRanks(SkillId.Vitality, 2));
                 Assert.Equal(0, skills.TryRemoveRanks(SkillId.Vitality, 1));
                 Assert.Equal(2, skills.GetRank(SkillId.Vitality));

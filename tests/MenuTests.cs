@@ -22,6 +22,8 @@ namespace CharacterProgressionMod.Tests
             Assert.False(menu.gameObject.activeSelf);
             Press(host, PluginRuntime.Config.SkillsMenuKey.Value);
             Assert.True(menu.gameObject.activeSelf);
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
+            Assert.True(Cursor.visible);
             Assert.Equal("Level 13", Text(menu, "Header/Level"));
             int next = host.LocalPlayer.GetComponent<PlayerLevelProgression>().GetExperienceForNextLevel();
             Assert.Equal("0 / " + next, Text(menu, "Header/Experience"));
@@ -44,6 +46,16 @@ namespace CharacterProgressionMod.Tests
             Assert.Equal("10", Text(vitality, "Skill Level"));
             Assert.Equal("3", Text(regen, "Skill Level"));
             Assert.Equal("Skill points: 0", Text(menu, "Header/Points"));
+
+            // Points gained while the menu is open make an unranked skill's "+" usable at once.
+            Transform endurance = menu.Find("Core/Skill Card Endurance");
+            CanvasGroup add = endurance.Find("Add Skill Point (Mask)/Add Skill Point").GetComponent<CanvasGroup>();
+            Assert.False(add.interactable);
+            host.Run("level_up me 1");
+            Assert.True(add.interactable);
+            Click(endurance, "Add Skill Point");
+            Assert.Equal("1", Text(endurance, "Skill Level"));
+            Assert.False(add.interactable);
             Click(vitality, "Remove Skill Point");
             Assert.Equal("9", Text(vitality, "Skill Level"));
             Click(vitality, "Reset Skill Point");
@@ -59,7 +71,7 @@ namespace CharacterProgressionMod.Tests
             Click(menu, "Header/Reset Skills");
             host.Tick();
             Assert.Equal("0", Text(regen, "Skill Level"));
-            Assert.Equal("Skill points: 13", Text(menu, "Header/Points"));
+            Assert.Equal("Skill points: 14", Text(menu, "Header/Points"));
 
             // The info badge shows the skill's details while hovered.
             var hover = vitality.Find("Skill Details Button").GetComponent<SkillDetailsHover>();
@@ -72,15 +84,35 @@ namespace CharacterProgressionMod.Tests
             hover.OnPointerExit(pointer);
             Assert.False(menu.Find("Details").gameObject.activeSelf);
 
-            // The close button and the key close it; at the max level the header says so.
+            // The close button and the key close it and capture the cursor again; at the max level the
+            // header says so.
             Click(menu, "Header/Close");
             Assert.False(menu.gameObject.activeSelf);
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+            Assert.False(Cursor.visible);
             host.Run("set_level me 100");
             Press(host, PluginRuntime.Config.SkillsMenuKey.Value);
             Assert.Equal("MAX LEVEL", Text(menu, "Header/Level"));
             Assert.Equal(string.Empty, Text(menu, "Header/Experience"));
             Press(host, PluginRuntime.Config.SkillsMenuKey.Value);
             Assert.False(menu.gameObject.activeSelf);
+
+            // The key does nothing while the chat has the keyboard or the console is open.
+            Chat chat = new GameObject("Chat").AddComponent<Chat>();
+            chat.m_hasFocus = true;
+            Press(host, PluginRuntime.Config.SkillsMenuKey.Value);
+            Assert.False(menu.gameObject.activeSelf);
+            chat.m_hasFocus = false;
+            Press(host, PluginRuntime.Config.SkillsMenuKey.Value);
+            Console.instance.m_visible = true;
+            Press(host, PluginRuntime.Config.SkillsMenuKey.Value);
+            Assert.True(menu.gameObject.activeSelf);
+
+            // Gone with its player while open, the menu captures the cursor again.
+            Object.Destroy(host.LocalPlayer.gameObject);
+            host.Tick(2);
+            Assert.Null(ProgressionUiController.Instance);
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         }
 
         [Fact]

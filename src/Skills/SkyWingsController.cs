@@ -366,7 +366,7 @@ namespace CharacterProgressionMod.Skills
             !_player.IsAttached() && !_player.IsEncumbered() && _skills != null &&
             _skills.HasSkill(SkillId.SkyWings);
 
-        private static bool CanReadInput() =>
+        internal static bool CanReadInput() =>
             !Console.IsVisible() && !TextInput.IsVisible() && !StoreGui.IsVisible() &&
             !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() &&
             (Chat.instance == null || !Chat.instance.HasFocus()) &&

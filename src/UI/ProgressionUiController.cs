@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using CharacterProgressionMod.Core;
 using CharacterProgressionMod.Skills;
+using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -37,6 +38,8 @@ namespace CharacterProgressionMod.UI
         private RectTransform _details;
         private Text _levelText, _experienceText, _pointsText;
         private Text _detailsName, _detailsDescription, _detailsBonus;
+        private int _shownPoints = -1;
+        private bool _inputBlocked;
 
         public static ProgressionUiController Instance { get; private set; }
 
@@ -46,6 +49,8 @@ namespace CharacterProgressionMod.UI
             if (Instance == this) Instance = null;
             // A plain null check, so the handler is also removed when the player went first.
             if (_skills is not null) _skills.CombatEffectRequested -= SkillVisualEffects.Play;
+            // Destroyed while open, the menu gives the game its input back.
+            if (_inputBlocked) GUIManager.BlockInput(false);
         }
 
         public void Initialize(Player player)
@@ -138,9 +143,11 @@ namespace CharacterProgressionMod.UI
                 Destroy(gameObject);
                 return;
             }
-            if (Input.GetKeyDown(PluginRuntime.Config?.SkillsMenuKey.Value ?? KeyCode.K)) SetMenuVisible(!_menu.activeSelf);
+            // The key is ignored while the chat, the console or another window has the keyboard.
+            if (SkyWingsController.CanReadInput() && Input.GetKeyDown(PluginRuntime.Config?.SkillsMenuKey.Value ?? KeyCode.K))
+                SetMenuVisible(!_menu.activeSelf);
             // The header is redrawn every frame while open, so it follows XP, level and rank
-            // changes without subscribing to them.
+            // changes without subscribing to them; the cards follow the available points.
             if (_menu.activeSelf) RefreshHeader();
         }
 
@@ -175,6 +182,12 @@ namespace CharacterProgressionMod.UI
             // toggle.
             HideSkillDetails();
             _menu.SetActive(visible);
+            // While open the cursor is free and the game takes no player or camera input.
+            if (_inputBlocked != visible)
+            {
+                _inputBlocked = visible;
+                GUIManager.BlockInput(visible);
+            }
             if (visible) RefreshHeader();
         }
 
@@ -186,7 +199,13 @@ namespace CharacterProgressionMod.UI
                 : Translate("$ls_level") + " " + _levels.GetLevel().ToString(CultureInfo.InvariantCulture);
             _experienceText.text = maxLevel ? string.Empty : string.Format(CultureInfo.InvariantCulture,
                 "{0} / {1}", _levels.GetExperience(), _levels.GetExperienceForNextLevel());
-            _pointsText.text = string.Format(Translate("$ls_remaining_points"), _skills.GetAvailablePoints());
+            int points = _skills.GetAvailablePoints();
+            _pointsText.text = string.Format(Translate("$ls_remaining_points"), points);
+            // A card decides its "+" from the available points, so XP or a command that changes
+            // them redraws the cards.
+            if (points == _shownPoints) return;
+            _shownPoints = points;
+            foreach (SkillCardView card in _menu.GetComponentsInChildren<SkillCardView>()) card.Refresh();
         }
 
         /// <summary>

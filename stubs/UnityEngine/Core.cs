@@ -462,6 +462,15 @@ namespace UnityEngine
         }
     }
 
+    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+
+    // Holds what is set on it; the system cursor is not drawn here.
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+    }
+
     public sealed class Camera : Behaviour
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));

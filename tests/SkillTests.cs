@@ -150,6 +150,10 @@ namespace CharacterProgressionMod.Tests
             {
                 SummonOwnerResolver.UnregisterResolver(resolver);
             }
+
+            // Following a player, the tame is that player's, though the resolver's answer is still stored.
+            wolf.GetComponent<MonsterAI>().SetFollowTarget(player.gameObject);
+            Assert.Equal(11f, Hit(boar, wolf, new HitData.DamageTypes { m_slash = 10f }), 3);
         }
 
         [Fact]
@@ -285,6 +289,18 @@ namespace CharacterProgressionMod.Tests
             Assert.Equal("Runic wings unfolded", player.m_lastMessage);
             Transform visual = player.m_visual.transform.Find("LevelingSystem Runic Sky Wings");
             Assert.True(visual.gameObject.activeSelf);
+            // Each wing part has a submesh for each material, and both clasps face outward.
+            foreach (MeshRenderer part in visual.GetComponentsInChildren<MeshRenderer>(true))
+            {
+                Mesh mesh = part.GetComponent<MeshFilter>().sharedMesh;
+                Assert.Equal(part.sharedMaterials.Length, mesh.subMeshCount);
+                if (part.name != "Golden Wing Clasp") continue;
+                Vector3[] v = mesh.vertices;
+                int[] t = mesh.triangles;
+                Vector3 centre = (v[0] + v[1] + v[2] + v[3] + v[4]) / 5f;
+                for (int i = 0; i < t.Length; i += 3)
+                    Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), v[t[i]] + v[t[i + 1]] + v[t[i + 2]] - 3f * centre) > 0f);
+            }
             // 8 to take off, then 3 a second; holding Jump climbs for 2 more a second.
             Assert.InRange(player.GetStamina(), 41.8f, 42f);
             host.Tick(50);

@@ -87,7 +87,7 @@ namespace CharacterProgressionMod.Skills
             filter.sharedMesh = SkyWingMeshLibrary.GetSection(mesh_id) ?? CreateFeatherSectionMesh(side, section);
             var renderer = section_object.AddComponent<MeshRenderer>();
             // Three materials in this order: the feather meshes fill submesh 0 (lower) and 1
-            // (upper), and the third material is paired with the next slot.
+            // (upper), and the quills submesh 2.
             renderer.sharedMaterials = new[] { featherMaterial, coverMaterial, shaftMaterial };
             renderer.shadowCastingMode = ShadowCastingMode.On;
             renderer.receiveShadows = true;
@@ -103,36 +103,38 @@ namespace CharacterProgressionMod.Skills
             var vertices = new System.Collections.Generic.List<Vector3>();
             var lower_triangles = new System.Collections.Generic.List<int>();
             var upper_triangles = new System.Collections.Generic.List<int>();
+            var shaft_triangles = new System.Collections.Generic.List<int>();
             var colors = new System.Collections.Generic.List<Color>();
 
             if (section == 0)
             {
-                AddFeatherFan(vertices, lower_triangles, colors, side, section, 11, 0.70f, 0.26f, 0.38f, 0.82f, 0.30f, 0.02f, -0.010f, 0.160f, 0.125f, 0.94f);
-                AddFeatherFan(vertices, upper_triangles, colors, side, section, 12, 0.47f, 0.18f, 0.44f, 0.54f, 0.12f, 0.17f, -0.055f, 0.145f, 0.105f, 0.84f);
-                AddFeatherFan(vertices, lower_triangles, colors, side, section, 13, 0.30f, 0.13f, 0.48f, 0.30f, -0.020f, 0.30f, -0.095f, 0.120f, 0.085f, 0.72f);
+                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 11, 0.70f, 0.26f, 0.38f, 0.82f, 0.30f, 0.02f, -0.010f, 0.160f, 0.125f, 0.94f);
+                AddFeatherFan(vertices, upper_triangles, shaft_triangles, colors, side, section, 12, 0.47f, 0.18f, 0.44f, 0.54f, 0.12f, 0.17f, -0.055f, 0.145f, 0.105f, 0.84f);
+                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 13, 0.30f, 0.13f, 0.48f, 0.30f, -0.020f, 0.30f, -0.095f, 0.120f, 0.085f, 0.72f);
             }
             else if (section == 1)
             {
-                AddFeatherFan(vertices, lower_triangles, colors, side, section, 12, 0.78f, 0.30f, 0.40f, 0.65f, -0.08f, 0.015f, -0.018f, 0.160f, 0.110f, 0.96f);
-                AddFeatherFan(vertices, upper_triangles, colors, side, section, 13, 0.52f, 0.20f, 0.46f, 0.42f, -0.18f, 0.18f, -0.060f, 0.140f, 0.100f, 0.84f);
-                AddFeatherFan(vertices, lower_triangles, colors, side, section, 14, 0.34f, 0.15f, 0.50f, 0.22f, -0.28f, 0.32f, -0.100f, 0.115f, 0.080f, 0.70f);
+                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 12, 0.78f, 0.30f, 0.40f, 0.65f, -0.08f, 0.015f, -0.018f, 0.160f, 0.110f, 0.96f);
+                AddFeatherFan(vertices, upper_triangles, shaft_triangles, colors, side, section, 13, 0.52f, 0.20f, 0.46f, 0.42f, -0.18f, 0.18f, -0.060f, 0.140f, 0.100f, 0.84f);
+                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 14, 0.34f, 0.15f, 0.50f, 0.22f, -0.28f, 0.32f, -0.100f, 0.115f, 0.080f, 0.70f);
             }
             else
             {
-                AddFeatherFan(vertices, lower_triangles, colors, side, section, 13, 0.92f, 0.38f, 0.43f, 0.28f, -0.72f, 0.01f, -0.025f, 0.150f, 0.095f, 1.00f);
-                AddFeatherFan(vertices, upper_triangles, colors, side, section, 14, 0.58f, 0.24f, 0.48f, 0.18f, -0.55f, 0.20f, -0.070f, 0.135f, 0.090f, 0.86f);
-                AddFeatherFan(vertices, lower_triangles, colors, side, section, 15, 0.37f, 0.17f, 0.52f, 0.05f, -0.45f, 0.35f, -0.110f, 0.110f, 0.075f, 0.72f);
+                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 13, 0.92f, 0.38f, 0.43f, 0.28f, -0.72f, 0.01f, -0.025f, 0.150f, 0.095f, 1.00f);
+                AddFeatherFan(vertices, upper_triangles, shaft_triangles, colors, side, section, 14, 0.58f, 0.24f, 0.48f, 0.18f, -0.55f, 0.20f, -0.070f, 0.135f, 0.090f, 0.86f);
+                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 15, 0.37f, 0.17f, 0.52f, 0.05f, -0.45f, 0.35f, -0.110f, 0.110f, 0.075f, 0.72f);
             }
 
             var mesh = new Mesh();
             mesh.name = "Volumetric Anatomical Raven Feather Section";
-            // Two submeshes match the lower and upper triangle lists, so each layer takes its own
-            // material from the renderer.
-            mesh.subMeshCount = 2;
+            // Three submeshes match the lower, upper and quill triangle lists, so each layer takes
+            // its own material from the renderer.
+            mesh.subMeshCount = 3;
             mesh.SetVertices(vertices);
             mesh.SetColors(colors);
             mesh.SetTriangles(lower_triangles, 0);
             mesh.SetTriangles(upper_triangles, 1);
+            mesh.SetTriangles(shaft_triangles, 2);
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             return mesh;
@@ -145,6 +147,7 @@ namespace CharacterProgressionMod.Skills
         private static void AddFeatherFan(
             System.Collections.Generic.List<Vector3> vertices,
             System.Collections.Generic.List<int> triangles,
+            System.Collections.Generic.List<int> shaftTriangles,
             System.Collections.Generic.List<Color> colors,
             int side,
             int section,
@@ -174,15 +177,15 @@ namespace CharacterProgressionMod.Skills
                 // Feathers point outward along side, are swept down by sweep and droop backward,
                 // so a larger droop on later feathers and outer sections lays them flatter.
                 var direction = new Vector3(side, -sweep, -droop).normalized;
-                AddFeather(vertices, triangles, colors, root, direction, length, width, shade * Mathf.Lerp(1f, 0.8f, t), 0.020f + arc * 0.008f);
+                AddFeather(vertices, triangles, shaftTriangles, colors, root, direction, length, width, shade * Mathf.Lerp(1f, 0.8f, t), 0.020f + arc * 0.008f);
             }
         }
 
         /// <summary>
         /// Builds one feather as a front face, a back face offset by shadow_depth, a side wall
-        /// joining their outlines, and a raised quill strip along the centre.
+        /// joining their outlines, and a raised quill strip along the centre into shaftTriangles.
         /// </summary>
-        private static void AddFeather(System.Collections.Generic.List<Vector3> vertices, System.Collections.Generic.List<int> triangles, System.Collections.Generic.List<Color> colors, Vector3 root, Vector3 direction, float length, float width, float shade, float camber)
+        private static void AddFeather(System.Collections.Generic.List<Vector3> vertices, System.Collections.Generic.List<int> triangles, System.Collections.Generic.List<int> shaftTriangles, System.Collections.Generic.List<Color> colors, Vector3 root, Vector3 direction, float length, float width, float shade, float camber)
         {
             var surfaceNormal = Vector3.back;
             // The side vector lies in the XY plane perpendicular to direction, which sets the
@@ -276,10 +279,10 @@ namespace CharacterProgressionMod.Skills
             vertices.Add(shaft_tip - tip_shaft_offset);
             vertices.Add(shaft_tip + tip_shaft_offset);
             for (int i = 0; i < 6; i++) colors.Add(new Color(shade * 1.18f, shade * 1.22f, shade * 1.30f, 1f));
-            triangles.Add(shaft_start); triangles.Add(shaft_start + 2); triangles.Add(shaft_start + 1);
-            triangles.Add(shaft_start + 1); triangles.Add(shaft_start + 2); triangles.Add(shaft_start + 3);
-            triangles.Add(shaft_start + 2); triangles.Add(shaft_start + 4); triangles.Add(shaft_start + 3);
-            triangles.Add(shaft_start + 3); triangles.Add(shaft_start + 4); triangles.Add(shaft_start + 5);
+            shaftTriangles.Add(shaft_start); shaftTriangles.Add(shaft_start + 2); shaftTriangles.Add(shaft_start + 1);
+            shaftTriangles.Add(shaft_start + 1); shaftTriangles.Add(shaft_start + 2); shaftTriangles.Add(shaft_start + 3);
+            shaftTriangles.Add(shaft_start + 2); shaftTriangles.Add(shaft_start + 4); shaftTriangles.Add(shaft_start + 3);
+            shaftTriangles.Add(shaft_start + 3); shaftTriangles.Add(shaft_start + 4); shaftTriangles.Add(shaft_start + 5);
         }
 
         /// <summary>
@@ -291,6 +294,7 @@ namespace CharacterProgressionMod.Skills
             var vertices = new System.Collections.Generic.List<Vector3>();
             var lower_triangles = new System.Collections.Generic.List<int>();
             var upper_triangles = new System.Collections.Generic.List<int>();
+            var shaft_triangles = new System.Collections.Generic.List<int>();
             var colors = new System.Collections.Generic.List<Color>();
             for (int i = 0; i < 11; i++)
             {
@@ -300,7 +304,7 @@ namespace CharacterProgressionMod.Skills
                 var direction = new Vector3(lateral * 0.72f, -1f, -0.080f - Mathf.Abs(lateral) * 0.040f).normalized;
                 var triangles = i % 3 == 1 ? upper_triangles : lower_triangles;
                 AddFeather(
-                    vertices, triangles, colors, root, direction,
+                    vertices, triangles, shaft_triangles, colors, root, direction,
                     Mathf.Lerp(0.72f, 0.50f, Mathf.Abs(lateral) / 0.42f),
                     Mathf.Lerp(0.16f, 0.11f, Mathf.Abs(lateral) / 0.42f),
                     i % 3 == 1 ? 0.84f : 0.70f,
@@ -309,11 +313,12 @@ namespace CharacterProgressionMod.Skills
 
             var mesh = new Mesh();
             mesh.name = "Runic Raven Layered Back Mantle";
-            mesh.subMeshCount = 2;
+            mesh.subMeshCount = 3;
             mesh.SetVertices(vertices);
             mesh.SetColors(colors);
             mesh.SetTriangles(lower_triangles, 0);
             mesh.SetTriangles(upper_triangles, 1);
+            mesh.SetTriangles(shaft_triangles, 2);
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             return mesh;
@@ -327,7 +332,11 @@ namespace CharacterProgressionMod.Skills
         {
             var mesh = new Mesh { name = "Runic Wing Golden Clasp" };
             mesh.vertices = new[] { new Vector3(0f, 0.055f, 0f), new Vector3(side * 0.075f, 0f, 0f), new Vector3(0f, -0.055f, 0f), new Vector3(side * -0.075f, 0f, 0f), new Vector3(0f, 0f, -0.035f) };
-            mesh.triangles = new[] { 0, 1, 4, 1, 2, 4, 2, 3, 4, 3, 0, 4, 1, 0, 3, 2, 1, 3 };
+            var triangles = new[] { 0, 1, 4, 1, 2, 4, 2, 3, 4, 3, 0, 4, 1, 0, 3, 2, 1, 3 };
+            // Mirroring X reverses the winding, so the left clasp takes its triangles in reverse
+            // order to keep its faces pointing outward.
+            if (side < 0) System.Array.Reverse(triangles);
+            mesh.triangles = triangles;
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             return mesh;

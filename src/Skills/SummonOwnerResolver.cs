@@ -38,7 +38,7 @@ namespace CharacterProgressionMod.Skills
         }
 
         /// <summary>
-        /// Tries sources in order: external resolvers, the stored owner ID, the AI follow target,
+        /// Tries sources in order: external resolvers, the AI follow target, the stored owner ID,
         /// then the follow name in the ZDO. The first match wins and returns null when none is
         /// found.
         /// </summary>
@@ -62,20 +62,20 @@ namespace CharacterProgressionMod.Skills
                 catch (Exception exception) { Jotunn.Logger.LogWarning("A summon owner resolver failed: " + exception.Message); }
             }
 
-            var zdo = summon.m_nview?.GetZDO();
-            long owner_id = zdo?.GetLong(OwnerPlayerIdKey, 0L) ?? 0L;
-            if (owner_id != 0L)
-            {
-                var remembered = FindPlayer(owner_id);
-                // A stored ID whose player is not loaded falls through to the live follow checks.
-                if (remembered != null) return remembered;
-            }
-
             if (summon.GetBaseAI() is MonsterAI ai)
             {
                 var follow_target = ai.GetFollowTarget();
                 var followed_player = follow_target == null ? null : follow_target.GetComponent<Player>();
                 if (followed_player != null) { RememberOwner(summon, followed_player); return followed_player; }
+            }
+
+            var zdo = summon.m_nview?.GetZDO();
+            long owner_id = zdo?.GetLong(OwnerPlayerIdKey, 0L) ?? 0L;
+            if (owner_id != 0L)
+            {
+                var remembered = FindPlayer(owner_id);
+                // A stored ID whose player is not loaded falls through to the follow name.
+                if (remembered != null) return remembered;
             }
 
             if (zdo != null)

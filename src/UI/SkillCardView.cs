@@ -38,6 +38,8 @@ namespace CharacterProgressionMod.UI
         /// </summary>
         public void Initialize(SkillDefinition definition, PlayerSkillProgression progression)
         {
+            // A reused card first leaves the previous progression's events, as it does on destroy.
+            OnDestroy();
             _definition = definition;
             _progression = progression;
             _nameText = Find<Text>("Skill Name"); _nameShadow = Find<Text>("Skill Name/Skill Name Shadow");
@@ -72,8 +74,8 @@ namespace CharacterProgressionMod.UI
             _maxLabelText.text = Localize("$ls_max");
             CreateDetailsButton();
 
-            // These handlers are removed in OnDestroy. Without that, a destroyed card would remain
-            // in the progression's event lists.
+            // These handlers are removed in OnDestroy and before a reused card binds again. Without
+            // that, a destroyed card would remain in the progression's event lists.
             _progression.RankChanged += OnRankChanged;
             _progression.SkillsReset += Refresh;
             Refresh();
@@ -126,6 +128,9 @@ namespace CharacterProgressionMod.UI
 
         private void CreateDetailsButton()
         {
+            // A reused card keeps its badge and only binds it to the new definition.
+            Transform existing = transform.Find("Skill Details Button");
+            if (existing != null) { existing.GetComponent<SkillDetailsHover>().Initialize(_definition); return; }
             // The badge is created in code and inherits the card's layer so the same camera and
             // raycasts pick it up.
             GameObject buttonObject = new GameObject("Skill Details Button", typeof(RectTransform),

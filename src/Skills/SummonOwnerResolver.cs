@@ -62,15 +62,16 @@ namespace CharacterProgressionMod.Skills
                 catch (Exception exception) { Jotunn.Logger.LogWarning("A summon owner resolver failed: " + exception.Message); }
             }
 
+            var zdo = summon.m_nview?.GetZDO();
+            long owner_id = zdo?.GetLong(OwnerPlayerIdKey, 0L) ?? 0L;
             if (summon.GetBaseAI() is MonsterAI ai)
             {
                 var follow_target = ai.GetFollowTarget();
                 var followed_player = follow_target == null ? null : follow_target.GetComponent<Player>();
-                if (followed_player != null) { RememberOwner(summon, followed_player); return followed_player; }
+                // A followed player already stored is not remembered again on every hit.
+                if (followed_player != null) { if (followed_player.GetPlayerID() != owner_id) RememberOwner(summon, followed_player); return followed_player; }
             }
 
-            var zdo = summon.m_nview?.GetZDO();
-            long owner_id = zdo?.GetLong(OwnerPlayerIdKey, 0L) ?? 0L;
             if (owner_id != 0L)
             {
                 var remembered = FindPlayer(owner_id);

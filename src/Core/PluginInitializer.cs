@@ -9,7 +9,7 @@ using Jotunn.Utils;
 
 namespace CharacterProgressionMod.Core;
 
-[BepInPlugin("node.galnezo.LevelingSystem", "LevelingSystem", "2.5.6")]
+[BepInPlugin("node.galnezo.LevelingSystem", PluginInfo.ModName, PluginInfo.Version)]
 [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency(PluginDependencyFinder.Guids.SmoothbrainsJewelcrafting, BepInDependency.DependencyFlags.SoftDependency)]
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]

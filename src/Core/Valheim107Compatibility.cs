@@ -94,7 +94,7 @@ namespace CharacterProgressionMod.Core
             );
             Harmony.Patch(
                 createCommand,
-                postfix: new HarmonyMethod(typeof(Valheim107Compatibility), "CreateCommand")
+                postfix: new HarmonyMethod(typeof(Valheim107Compatibility), nameof(CreateCommand))
             );
 
             _applied = true;
@@ -131,12 +131,12 @@ namespace CharacterProgressionMod.Core
             Array.Resize(ref __instance.m_selectedPiece, availableCategories.Count);
             Array.Resize(ref __instance.m_lastSelectedPiece, availableCategories.Count);
 
-            // Pieces in category 100 are moved to the front of each category list, keeping their
+            // Pieces in category All are moved to the front of each category list, keeping their
             // order in m_pieces.
             var pieces = __instance.m_pieces
                 .Where(prefab => (bool)prefab)
                 .Select(prefab => prefab.GetComponent<Piece>())
-                .Where(piece => (bool)piece && piece.m_category == (Piece.PieceCategory)100)
+                .Where(piece => (bool)piece && piece.m_category == Piece.PieceCategory.All)
                 .Distinct()
                 .ToArray();
             foreach (var availablePieces in availableCategories)

@@ -35,7 +35,7 @@ namespace CharacterProgressionMod
 
         private void Character_OnDeath()
         {
-            Jotunn.Logger.LogDebug($"Are we the owner of {(_character as Component).name}?: {_character.IsOwner()}");
+            Jotunn.Logger.LogDebug($"Are we the owner of {_character.name}?: {_character.IsOwner()}");
 
             // Unsubscribes before the owner check so the handler runs at most once on every
             // client.
@@ -49,7 +49,7 @@ namespace CharacterProgressionMod
             }
 
             // Strips the spawn suffix so the instance name matches the table key.
-            var characterName = (_character as Component).name.Replace("(Clone)", string.Empty).Trim();
+            var characterName = _character.name.Replace("(Clone)", string.Empty).Trim();
             var xp = (_creatureExperienceTable ?? CreatureExperienceTable)?.GetXp(characterName) ?? 0;
             if (xp <= 0)
             {
@@ -59,11 +59,11 @@ namespace CharacterProgressionMod
             // Level 1 means no stars. With level 3, 100 xp and a 0.5 bonus: 100 * (1 + 2 * 0.5) =
             // 200.
             var starLevel = Mathf.Max(0, _character.GetLevel() - 1);
-            var xpBonusPerStar = CharacterProgressionMod.Core.PluginRuntime.Config?.CreatureLevelXpBonusPerStar.Value ?? LevelXpBonusPerStar;
-            var nearbyXpRadius = CharacterProgressionMod.Core.PluginRuntime.Config?.NearbyXpRadius.Value ?? NearbyPlayerXpRadius;
+            var xpBonusPerStar = PluginRuntime.Config?.CreatureLevelXpBonusPerStar.Value ?? LevelXpBonusPerStar;
+            var nearbyXpRadius = PluginRuntime.Config?.NearbyXpRadius.Value ?? NearbyPlayerXpRadius;
             // A creature listed with xp never grants less than 1 after rounding.
             xp = Mathf.Max(1, Mathf.RoundToInt(xp * (1 + starLevel * xpBonusPerStar)));
-            var characterPosition = (_character as Component).transform.position;
+            var characterPosition = _character.transform.position;
 
             foreach (var player in Player.GetAllPlayers())
             {

@@ -174,7 +174,7 @@ namespace CharacterProgressionMod.Patches
                 // Fall damage is negated when either the rare skill effects or the wings
                 // controller requests it.
                 bool immuneToFallDamage = hit.m_hitType == HitData.HitType.Fall
-                    && ((player.TryGetComponent(out RareSkillEffects skyTrapEffects) && skyTrapEffects.ShouldNegateFallDamage)
+                    && ((player.TryGetComponent(out RareSkillEffects rareSkillEffects) && rareSkillEffects.ShouldNegateFallDamage)
                         || (player.TryGetComponent(out SkyWingsController skyWings) && skyWings.ShouldNegateFallDamage));
                 if (player.TryGetComponent(out PlayerSkillProgression progression)
                     && (progression.IsSecondLifeProtected || immuneToFallDamage))

@@ -67,8 +67,8 @@ namespace CharacterProgressionMod.Skills
             foreach (var summon in Character.GetAllCharacters())
             {
                 if (summon == null) continue;
-                var resolved_owner = SummonOwnerResolver.Resolve(summon);
-                if (resolved_owner == owner) ApplyHealthBonus(summon, owner);
+                var resolvedOwner = SummonOwnerResolver.Resolve(summon);
+                if (resolvedOwner == owner) ApplyHealthBonus(summon, owner);
             }
         }
     }

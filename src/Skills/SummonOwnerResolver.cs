@@ -63,18 +63,18 @@ namespace CharacterProgressionMod.Skills
             }
 
             var zdo = summon.m_nview?.GetZDO();
-            long owner_id = zdo?.GetLong(OwnerPlayerIdKey, 0L) ?? 0L;
+            long ownerId = zdo?.GetLong(OwnerPlayerIdKey, 0L) ?? 0L;
             if (summon.GetBaseAI() is MonsterAI ai)
             {
-                var follow_target = ai.GetFollowTarget();
-                var followed_player = follow_target == null ? null : follow_target.GetComponent<Player>();
+                var followTarget = ai.GetFollowTarget();
+                var followedPlayer = followTarget == null ? null : followTarget.GetComponent<Player>();
                 // A followed player already stored is not remembered again on every hit.
-                if (followed_player != null) { if (followed_player.GetPlayerID() != owner_id) RememberOwner(summon, followed_player); return followed_player; }
+                if (followedPlayer != null) { if (followedPlayer.GetPlayerID() != ownerId) RememberOwner(summon, followedPlayer); return followedPlayer; }
             }
 
-            if (owner_id != 0L)
+            if (ownerId != 0L)
             {
-                var remembered = FindPlayer(owner_id);
+                var remembered = FindPlayer(ownerId);
                 // A stored ID whose player is not loaded falls through to the follow name.
                 if (remembered != null) return remembered;
             }
@@ -83,12 +83,12 @@ namespace CharacterProgressionMod.Skills
             {
                 // Matching by name picks the first player with that display name, so duplicate
                 // names resolve to the first one found.
-                string follow_name = zdo.GetString(ZDOVars.s_follow, string.Empty);
-                if (!string.IsNullOrWhiteSpace(follow_name))
+                string followName = zdo.GetString(ZDOVars.s_follow, string.Empty);
+                if (!string.IsNullOrWhiteSpace(followName))
                 {
                     foreach (var candidate in Player.GetAllPlayers())
                     {
-                        if (candidate != null && candidate.GetPlayerName() == follow_name)
+                        if (candidate != null && candidate.GetPlayerName() == followName)
                         {
                             RememberOwner(summon, candidate);
                             return candidate;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -44,9 +45,9 @@ namespace CharacterProgressionMod.Skills
             // The clasp mesh is built with the same side value so its diamond mirrors with the
             // wing.
             clasp.AddComponent<MeshFilter>().sharedMesh = CreateDiamondMesh(side);
-            var clasp_renderer = clasp.AddComponent<MeshRenderer>();
-            clasp_renderer.sharedMaterial = goldMaterial;
-            clasp_renderer.shadowCastingMode = ShadowCastingMode.On;
+            var claspRenderer = clasp.AddComponent<MeshRenderer>();
+            claspRenderer.sharedMaterial = goldMaterial;
+            claspRenderer.shadowCastingMode = ShadowCastingMode.On;
         }
 
         /// <summary>
@@ -58,20 +59,20 @@ namespace CharacterProgressionMod.Skills
             float fold = 1f - Mathf.SmoothStep(0f, 1f, unfold);
             // Pitch tilts the shoulder down by 0.30 of its value and the middle by 0.18, so the
             // inner joint reacts most.
-            var shoulder_target = Quaternion.Euler(7f - pitch * 0.30f, _side * (-5f + fold * 10f), _side * (flap + fold * 69f));
-            var middle_target = Quaternion.Euler(-4f - pitch * 0.18f, _side * (-8f - fold * 7f), _side * (bend - fold * 31f));
+            var shoulderTarget = Quaternion.Euler(7f - pitch * 0.30f, _side * (-5f + fold * 10f), _side * (flap + fold * 69f));
+            var middleTarget = Quaternion.Euler(-4f - pitch * 0.18f, _side * (-8f - fold * 7f), _side * (bend - fold * 31f));
             // The tip flutter is scaled by unfold, so a folded wing holds still; adding _side
             // offsets the sine phase between the two wings.
-            var tip_target = Quaternion.Euler(-5f + Mathf.Sin(Time.time * 6.5f + _side) * 1.10f * unfold, _side * (-11f - fold * 5f), _side * (-bend * 0.58f - fold * 27f));
+            var tipTarget = Quaternion.Euler(-5f + Mathf.Sin(Time.time * 6.5f + _side) * 1.10f * unfold, _side * (-11f - fold * 5f), _side * (-bend * 0.58f - fold * 27f));
             // Frame-rate independent smoothing: the blend is 1 - e^(-dt*k), so at dt 0.016 the
             // shoulder moves about 19% toward its target and the tip about 12%, which makes the
             // outer joints trail the inner ones.
-            float shoulder_blend = 1f - Mathf.Exp(-dt * 13f);
-            float middle_blend = 1f - Mathf.Exp(-dt * 10f);
-            float tip_blend = 1f - Mathf.Exp(-dt * 8f);
-            _shoulder.localRotation = Quaternion.Slerp(_shoulder.localRotation, shoulder_target, shoulder_blend);
-            _middle.localRotation = Quaternion.Slerp(_middle.localRotation, middle_target, middle_blend);
-            _outer.localRotation = Quaternion.Slerp(_outer.localRotation, tip_target, tip_blend);
+            float shoulderBlend = 1f - Mathf.Exp(-dt * 13f);
+            float middleBlend = 1f - Mathf.Exp(-dt * 10f);
+            float tipBlend = 1f - Mathf.Exp(-dt * 8f);
+            _shoulder.localRotation = Quaternion.Slerp(_shoulder.localRotation, shoulderTarget, shoulderBlend);
+            _middle.localRotation = Quaternion.Slerp(_middle.localRotation, middleTarget, middleBlend);
+            _outer.localRotation = Quaternion.Slerp(_outer.localRotation, tipTarget, tipBlend);
         }
 
         /// <summary>
@@ -80,18 +81,18 @@ namespace CharacterProgressionMod.Skills
         /// </summary>
         private static Transform CreateSection(Transform parent, string name, int side, int section, Material featherMaterial, Material coverMaterial, Material shaftMaterial)
         {
-            var section_object = new GameObject((side < 0 ? "Left " : "Right ") + name);
-            section_object.transform.SetParent(parent, false);
-            var filter = section_object.AddComponent<MeshFilter>();
-            string mesh_id = (side < 0 ? "L" : "R") + section + "_" + name;
-            filter.sharedMesh = SkyWingMeshLibrary.GetSection(mesh_id) ?? CreateFeatherSectionMesh(side, section);
-            var renderer = section_object.AddComponent<MeshRenderer>();
+            var sectionObject = new GameObject((side < 0 ? "Left " : "Right ") + name);
+            sectionObject.transform.SetParent(parent, false);
+            var filter = sectionObject.AddComponent<MeshFilter>();
+            string meshId = (side < 0 ? "L" : "R") + section + "_" + name;
+            filter.sharedMesh = SkyWingMeshLibrary.GetSection(meshId) ?? CreateFeatherSectionMesh(side, section);
+            var renderer = sectionObject.AddComponent<MeshRenderer>();
             // Three materials in this order: the feather meshes fill submesh 0 (lower) and 1
             // (upper), and the quills submesh 2.
             renderer.sharedMaterials = new[] { featherMaterial, coverMaterial, shaftMaterial };
             renderer.shadowCastingMode = ShadowCastingMode.On;
             renderer.receiveShadows = true;
-            return section_object.transform;
+            return sectionObject.transform;
         }
 
         /// <summary>
@@ -100,29 +101,29 @@ namespace CharacterProgressionMod.Skills
         /// </summary>
         private static Mesh CreateFeatherSectionMesh(int side, int section)
         {
-            var vertices = new System.Collections.Generic.List<Vector3>();
-            var lower_triangles = new System.Collections.Generic.List<int>();
-            var upper_triangles = new System.Collections.Generic.List<int>();
-            var shaft_triangles = new System.Collections.Generic.List<int>();
-            var colors = new System.Collections.Generic.List<Color>();
+            var vertices = new List<Vector3>();
+            var lowerTriangles = new List<int>();
+            var upperTriangles = new List<int>();
+            var shaftTriangles = new List<int>();
+            var colors = new List<Color>();
 
             if (section == 0)
             {
-                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 11, 0.70f, 0.26f, 0.38f, 0.82f, 0.30f, 0.02f, -0.010f, 0.160f, 0.125f, 0.94f);
-                AddFeatherFan(vertices, upper_triangles, shaft_triangles, colors, side, section, 12, 0.47f, 0.18f, 0.44f, 0.54f, 0.12f, 0.17f, -0.055f, 0.145f, 0.105f, 0.84f);
-                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 13, 0.30f, 0.13f, 0.48f, 0.30f, -0.020f, 0.30f, -0.095f, 0.120f, 0.085f, 0.72f);
+                AddFeatherFan(vertices, lowerTriangles, shaftTriangles, colors, side, section, 11, 0.70f, 0.26f, 0.38f, 0.82f, 0.30f, 0.02f, -0.010f, 0.160f, 0.125f, 0.94f);
+                AddFeatherFan(vertices, upperTriangles, shaftTriangles, colors, side, section, 12, 0.47f, 0.18f, 0.44f, 0.54f, 0.12f, 0.17f, -0.055f, 0.145f, 0.105f, 0.84f);
+                AddFeatherFan(vertices, lowerTriangles, shaftTriangles, colors, side, section, 13, 0.30f, 0.13f, 0.48f, 0.30f, -0.020f, 0.30f, -0.095f, 0.120f, 0.085f, 0.72f);
             }
             else if (section == 1)
             {
-                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 12, 0.78f, 0.30f, 0.40f, 0.65f, -0.08f, 0.015f, -0.018f, 0.160f, 0.110f, 0.96f);
-                AddFeatherFan(vertices, upper_triangles, shaft_triangles, colors, side, section, 13, 0.52f, 0.20f, 0.46f, 0.42f, -0.18f, 0.18f, -0.060f, 0.140f, 0.100f, 0.84f);
-                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 14, 0.34f, 0.15f, 0.50f, 0.22f, -0.28f, 0.32f, -0.100f, 0.115f, 0.080f, 0.70f);
+                AddFeatherFan(vertices, lowerTriangles, shaftTriangles, colors, side, section, 12, 0.78f, 0.30f, 0.40f, 0.65f, -0.08f, 0.015f, -0.018f, 0.160f, 0.110f, 0.96f);
+                AddFeatherFan(vertices, upperTriangles, shaftTriangles, colors, side, section, 13, 0.52f, 0.20f, 0.46f, 0.42f, -0.18f, 0.18f, -0.060f, 0.140f, 0.100f, 0.84f);
+                AddFeatherFan(vertices, lowerTriangles, shaftTriangles, colors, side, section, 14, 0.34f, 0.15f, 0.50f, 0.22f, -0.28f, 0.32f, -0.100f, 0.115f, 0.080f, 0.70f);
             }
             else
             {
-                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 13, 0.92f, 0.38f, 0.43f, 0.28f, -0.72f, 0.01f, -0.025f, 0.150f, 0.095f, 1.00f);
-                AddFeatherFan(vertices, upper_triangles, shaft_triangles, colors, side, section, 14, 0.58f, 0.24f, 0.48f, 0.18f, -0.55f, 0.20f, -0.070f, 0.135f, 0.090f, 0.86f);
-                AddFeatherFan(vertices, lower_triangles, shaft_triangles, colors, side, section, 15, 0.37f, 0.17f, 0.52f, 0.05f, -0.45f, 0.35f, -0.110f, 0.110f, 0.075f, 0.72f);
+                AddFeatherFan(vertices, lowerTriangles, shaftTriangles, colors, side, section, 13, 0.92f, 0.38f, 0.43f, 0.28f, -0.72f, 0.01f, -0.025f, 0.150f, 0.095f, 1.00f);
+                AddFeatherFan(vertices, upperTriangles, shaftTriangles, colors, side, section, 14, 0.58f, 0.24f, 0.48f, 0.18f, -0.55f, 0.20f, -0.070f, 0.135f, 0.090f, 0.86f);
+                AddFeatherFan(vertices, lowerTriangles, shaftTriangles, colors, side, section, 15, 0.37f, 0.17f, 0.52f, 0.05f, -0.45f, 0.35f, -0.110f, 0.110f, 0.075f, 0.72f);
             }
 
             var mesh = new Mesh();
@@ -132,9 +133,9 @@ namespace CharacterProgressionMod.Skills
             mesh.subMeshCount = 3;
             mesh.SetVertices(vertices);
             mesh.SetColors(colors);
-            mesh.SetTriangles(lower_triangles, 0);
-            mesh.SetTriangles(upper_triangles, 1);
-            mesh.SetTriangles(shaft_triangles, 2);
+            mesh.SetTriangles(lowerTriangles, 0);
+            mesh.SetTriangles(upperTriangles, 1);
+            mesh.SetTriangles(shaftTriangles, 2);
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             return mesh;
@@ -145,10 +146,10 @@ namespace CharacterProgressionMod.Skills
         /// the middle feather, so middle feathers are slightly longer, wider and higher.
         /// </summary>
         private static void AddFeatherFan(
-            System.Collections.Generic.List<Vector3> vertices,
-            System.Collections.Generic.List<int> triangles,
-            System.Collections.Generic.List<int> shaftTriangles,
-            System.Collections.Generic.List<Color> colors,
+            List<Vector3> vertices,
+            List<int> triangles,
+            List<int> shaftTriangles,
+            List<Color> colors,
             int side,
             int section,
             int count,
@@ -182,10 +183,10 @@ namespace CharacterProgressionMod.Skills
         }
 
         /// <summary>
-        /// Builds one feather as a front face, a back face offset by shadow_depth, a side wall
+        /// Builds one feather as a front face, a back face offset by shadowDepth, a side wall
         /// joining their outlines, and a raised quill strip along the centre into shaftTriangles.
         /// </summary>
-        private static void AddFeather(System.Collections.Generic.List<Vector3> vertices, System.Collections.Generic.List<int> triangles, System.Collections.Generic.List<int> shaftTriangles, System.Collections.Generic.List<Color> colors, Vector3 root, Vector3 direction, float length, float width, float shade, float camber)
+        private static void AddFeather(List<Vector3> vertices, List<int> triangles, List<int> shaftTriangles, List<Color> colors, Vector3 root, Vector3 direction, float length, float width, float shade, float camber)
         {
             var surfaceNormal = Vector3.back;
             // The side vector lies in the XY plane perpendicular to direction, which sets the
@@ -208,23 +209,23 @@ namespace CharacterProgressionMod.Skills
                 FeatherPoint(0f, -0.09f), FeatherPoint(0.14f, -0.62f), FeatherPoint(0.36f, -0.96f), FeatherPoint(0.62f, -0.78f), FeatherPoint(0.84f, -0.38f), tip,
                 FeatherPoint(0.86f, 0.31f), FeatherPoint(0.64f, 0.68f), FeatherPoint(0.38f, 0.88f), FeatherPoint(0.15f, 0.57f), FeatherPoint(0f, 0.09f)
             };
-            Vector3 quill_foot_position = Vector3.Lerp(root, tip, 0.48f) + surfaceNormal * camber;
+            Vector3 quillFootPosition = Vector3.Lerp(root, tip, 0.48f) + surfaceNormal * camber;
             // The back face depth is width*0.24 clamped to 0.026-0.058, so a 0.16-wide feather
             // gets about 0.038.
-            float shadow_depth = Mathf.Clamp(width * 0.24f, 0.026f, 0.058f);
+            float shadowDepth = Mathf.Clamp(width * 0.24f, 0.026f, 0.058f);
 
             // Indices are taken from the current vertex count so several feathers can share the
             // same lists; the front centre is at bottomCenter and the outline follows at +1 to
             // +11.
             int bottomCenter = vertices.Count;
-            vertices.Add(quill_foot_position);
+            vertices.Add(quillFootPosition);
             vertices.AddRange(outline);
             colors.Add(new Color(shade, shade, shade, 1f));
             foreach (Vector3 point in outline) colors.Add(new Color(shade, shade, shade, 1f));
 
             int sharedShadowCenter = vertices.Count;
-            vertices.Add(quill_foot_position + Vector3.forward * shadow_depth);
-            foreach (Vector3 point in outline) vertices.Add(point + Vector3.forward * shadow_depth);
+            vertices.Add(quillFootPosition + Vector3.forward * shadowDepth);
+            foreach (Vector3 point in outline) vertices.Add(point + Vector3.forward * shadowDepth);
             colors.Add(new Color(shade * 0.72f, shade * 0.76f, shade * 0.82f, 1f));
             foreach (Vector3 point in outline) colors.Add(new Color(shade * 0.72f, shade * 0.76f, shade * 0.82f, 1f));
 
@@ -236,7 +237,7 @@ namespace CharacterProgressionMod.Skills
                 // Swaps the fan winding when an outline edge runs the other way around the centre,
                 // so every front triangle faces the same way; the back face uses the opposite
                 // order.
-                if (Vector3.Dot(Vector3.Cross(outline[i] - quill_foot_position, outline[next] - quill_foot_position), surfaceNormal) < 0f)
+                if (Vector3.Dot(Vector3.Cross(outline[i] - quillFootPosition, outline[next] - quillFootPosition), surfaceNormal) < 0f)
                 {
                     int swap = bottomA;
                     bottomA = bottomB;
@@ -260,29 +261,29 @@ namespace CharacterProgressionMod.Skills
                 triangles.Add(topNext); triangles.Add(shadow); triangles.Add(shadowNext);
             }
 
-            int shaft_start = vertices.Count;
+            int shaftStart = vertices.Count;
             // The quill narrows from full width to 72% at the middle and 22% at the tip, with a
             // minimum half-width of 0.006.
-            Vector3 start_shaft_offset = sideVector.normalized * Mathf.Max(0.006f, width * 0.045f);
-            Vector3 middle_shaft_offset = start_shaft_offset * 0.72f;
-            Vector3 tip_shaft_offset = start_shaft_offset * 0.22f;
+            Vector3 startShaftOffset = sideVector.normalized * Mathf.Max(0.006f, width * 0.045f);
+            Vector3 middleShaftOffset = startShaftOffset * 0.72f;
+            Vector3 tipShaftOffset = startShaftOffset * 0.22f;
             // The quill is lifted along surfaceNormal so it sits proud of the vane and does not
             // z-fight with it.
-            Vector3 shaft_lift = surfaceNormal * Mathf.Max(0.008f, shadow_depth * 0.34f);
-            Vector3 start = FeatherPoint(0.05f, 0f) + shaft_lift;
-            Vector3 middle = FeatherPoint(0.50f, 0f) + shaft_lift;
-            Vector3 shaft_tip = FeatherPoint(0.90f, 0f) + shaft_lift * 0.55f;
-            vertices.Add(start - start_shaft_offset);
-            vertices.Add(start + start_shaft_offset);
-            vertices.Add(middle - middle_shaft_offset);
-            vertices.Add(middle + middle_shaft_offset);
-            vertices.Add(shaft_tip - tip_shaft_offset);
-            vertices.Add(shaft_tip + tip_shaft_offset);
+            Vector3 shaftLift = surfaceNormal * Mathf.Max(0.008f, shadowDepth * 0.34f);
+            Vector3 start = FeatherPoint(0.05f, 0f) + shaftLift;
+            Vector3 middle = FeatherPoint(0.50f, 0f) + shaftLift;
+            Vector3 shaftTip = FeatherPoint(0.90f, 0f) + shaftLift * 0.55f;
+            vertices.Add(start - startShaftOffset);
+            vertices.Add(start + startShaftOffset);
+            vertices.Add(middle - middleShaftOffset);
+            vertices.Add(middle + middleShaftOffset);
+            vertices.Add(shaftTip - tipShaftOffset);
+            vertices.Add(shaftTip + tipShaftOffset);
             for (int i = 0; i < 6; i++) colors.Add(new Color(shade * 1.18f, shade * 1.22f, shade * 1.30f, 1f));
-            shaftTriangles.Add(shaft_start); shaftTriangles.Add(shaft_start + 2); shaftTriangles.Add(shaft_start + 1);
-            shaftTriangles.Add(shaft_start + 1); shaftTriangles.Add(shaft_start + 2); shaftTriangles.Add(shaft_start + 3);
-            shaftTriangles.Add(shaft_start + 2); shaftTriangles.Add(shaft_start + 4); shaftTriangles.Add(shaft_start + 3);
-            shaftTriangles.Add(shaft_start + 3); shaftTriangles.Add(shaft_start + 4); shaftTriangles.Add(shaft_start + 5);
+            shaftTriangles.Add(shaftStart); shaftTriangles.Add(shaftStart + 2); shaftTriangles.Add(shaftStart + 1);
+            shaftTriangles.Add(shaftStart + 1); shaftTriangles.Add(shaftStart + 2); shaftTriangles.Add(shaftStart + 3);
+            shaftTriangles.Add(shaftStart + 2); shaftTriangles.Add(shaftStart + 4); shaftTriangles.Add(shaftStart + 3);
+            shaftTriangles.Add(shaftStart + 3); shaftTriangles.Add(shaftStart + 4); shaftTriangles.Add(shaftStart + 5);
         }
 
         /// <summary>
@@ -291,20 +292,20 @@ namespace CharacterProgressionMod.Skills
         /// </summary>
         public static Mesh CreateBackMantleMesh()
         {
-            var vertices = new System.Collections.Generic.List<Vector3>();
-            var lower_triangles = new System.Collections.Generic.List<int>();
-            var upper_triangles = new System.Collections.Generic.List<int>();
-            var shaft_triangles = new System.Collections.Generic.List<int>();
-            var colors = new System.Collections.Generic.List<Color>();
+            var vertices = new List<Vector3>();
+            var lowerTriangles = new List<int>();
+            var upperTriangles = new List<int>();
+            var shaftTriangles = new List<int>();
+            var colors = new List<Color>();
             for (int i = 0; i < 11; i++)
             {
                 float t = i / 10f;
                 float lateral = Mathf.Lerp(-0.420f, 0.420f, t);
                 var root = new Vector3(lateral * 0.20f, 0.030f - Mathf.Abs(lateral) * 0.040f, -0.020f - Mathf.Abs(lateral) * 0.050f);
                 var direction = new Vector3(lateral * 0.72f, -1f, -0.080f - Mathf.Abs(lateral) * 0.040f).normalized;
-                var triangles = i % 3 == 1 ? upper_triangles : lower_triangles;
+                var triangles = i % 3 == 1 ? upperTriangles : lowerTriangles;
                 AddFeather(
-                    vertices, triangles, shaft_triangles, colors, root, direction,
+                    vertices, triangles, shaftTriangles, colors, root, direction,
                     Mathf.Lerp(0.72f, 0.50f, Mathf.Abs(lateral) / 0.42f),
                     Mathf.Lerp(0.16f, 0.11f, Mathf.Abs(lateral) / 0.42f),
                     i % 3 == 1 ? 0.84f : 0.70f,
@@ -316,9 +317,9 @@ namespace CharacterProgressionMod.Skills
             mesh.subMeshCount = 3;
             mesh.SetVertices(vertices);
             mesh.SetColors(colors);
-            mesh.SetTriangles(lower_triangles, 0);
-            mesh.SetTriangles(upper_triangles, 1);
-            mesh.SetTriangles(shaft_triangles, 2);
+            mesh.SetTriangles(lowerTriangles, 0);
+            mesh.SetTriangles(upperTriangles, 1);
+            mesh.SetTriangles(shaftTriangles, 2);
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             return mesh;

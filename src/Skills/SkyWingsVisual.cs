@@ -361,7 +361,7 @@ internal sealed class SkyWingsVisual
 
 	private static void SetTrailEmission(ParticleSystem particles, float rate)
 	{
-		if (!(particles == null))
+		if (particles != null)
 		{
 			ParticleSystem.EmissionModule emission = particles.emission;
 			emission.rateOverTime = rate;
@@ -395,7 +395,7 @@ internal sealed class SkyWingsVisual
 	{
 		// Runs once per process. The first call fills every static material, and later calls
 		// return early.
-		if (!(_featherMaterial != null))
+		if (_featherMaterial == null)
 		{
 			// A fallback chain, since a shader may be missing from the build. If every lookup
 			// fails, the material stays null, and so does _featherMaterial, so the next call
@@ -482,7 +482,7 @@ internal sealed class SkyWingsVisual
 			wrapMode = TextureWrapMode.Clamp,
 			hideFlags = HideFlags.HideAndDontSave
 		};
-		Color[] pixels = new Color[2304];
+		Color[] pixels = new Color[48 * 48];
 		Vector2 center = new Vector2(24f, 24f);
 		for (int i = 0; i < 48; i++)
 		{
@@ -491,7 +491,7 @@ internal sealed class SkyWingsVisual
 				// Normalized distance from the center. The alpha is 1 at the center and drops to 0
 				// at a radius of 23.04 px, just inside the 24 px half-width, so the edges are
 				// fully transparent.
-				float distance = Vector2.Distance(new Vector2((float)j + 0.5f, (float)i + 0.5f), center) / 23.04f;
+				float distance = Vector2.Distance(new Vector2(j + 0.5f, i + 0.5f), center) / 23.04f;
 				float alpha = Mathf.Pow(Mathf.Clamp01(1f - distance), 1.25f);
 				pixels[i * 48 + j] = new Color(1f, 1f, 1f, alpha);
 			}

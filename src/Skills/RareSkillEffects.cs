@@ -141,9 +141,7 @@ namespace CharacterProgressionMod.Skills
                 _equipment = _player.GetComponentInChildren<VisEquipment>();
             }
 
-            VisEquipment equipment = _equipment;
-
-            if (equipment == null)
+            if (_equipment == null)
             {
                 DestroyFire(ref _rightFire);
                 DestroyFire(ref _leftFire);
@@ -154,13 +152,13 @@ namespace CharacterProgressionMod.Skills
             // RightItemInstanceField null and the fire falls back to the bare right hand. With a
             // weapon held, the fire goes on the weapon and any left-fist fire is removed;
             // empty-handed, both fists burn.
-            GameObject rightWeapon = RightItemInstanceField?.GetValue(equipment) as GameObject;
-            Transform rightTarget = rightWeapon != null ? rightWeapon.transform : equipment.m_rightHand;
+            GameObject rightWeapon = RightItemInstanceField?.GetValue(_equipment) as GameObject;
+            Transform rightTarget = rightWeapon != null ? rightWeapon.transform : _equipment.m_rightHand;
             EnsureFire(ref _rightFire, rightTarget, rightWeapon != null);
 
             if (rightWeapon == null)
             {
-                EnsureFire(ref _leftFire, equipment.m_leftHand, false);
+                EnsureFire(ref _leftFire, _equipment.m_leftHand, false);
             }
             else
             {

@@ -140,7 +140,7 @@ namespace CharacterProgressionMod.Skills
                     {
                         // Takeoff lasts 1.25 s. The opening clip starts from the unfold at
                         // takeoff, e.g. 0.4 sweeps 0.4 to 1.0 over that time.
-                        var progress = Mathf.Clamp01(Animation.Age / 1.25f);
+                        var progress = Mathf.Clamp01(Animation.Age / SkyWingAnimationState.TakeoffDuration);
                         var startingUnfold = Animation.TransitionStartUnfold;
                         var openingPose = _takeoff.Sample(bone, _bones.Length, startingUnfold + (1f - startingUnfold) * progress);
                         // The loop pose takes over only in the last 24% of takeoff, once progress

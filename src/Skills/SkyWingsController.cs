@@ -264,10 +264,10 @@ namespace CharacterProgressionMod.Skills
             _player.m_flySlowSpeed = config?.SkyWingsCruiseSpeed.Value ?? 7f;
             _player.m_flyFastSpeed = config?.SkyWingsSprintSpeed.Value ?? 12f;
 
-            var verticalMove = Vector3.ProjectOnPlane(_player.m_moveDir, Vector3.up);
-            if (verticalMove.sqrMagnitude > 1f)
+            var flightMove = Vector3.ProjectOnPlane(_player.m_moveDir, Vector3.up);
+            if (flightMove.sqrMagnitude > 1f)
             {
-                verticalMove.Normalize();
+                flightMove.Normalize();
             }
 
             var ascending = false;
@@ -278,16 +278,16 @@ namespace CharacterProgressionMod.Skills
                 if (jump && !crouch)
                 {
                     // Holding both jump and crouch cancels out and keeps altitude.
-                    verticalMove.y = 0.82f;
+                    flightMove.y = 0.82f;
                     ascending = true;
                 }
                 else if (crouch && !jump)
                 {
-                    verticalMove.y = -0.7f;
+                    flightMove.y = -0.7f;
                 }
             }
 
-            _player.m_moveDir = Vector3.ClampMagnitude(verticalMove, 1f);
+            _player.m_moveDir = Vector3.ClampMagnitude(flightMove, 1f);
             // Renewed every flight frame so protection lasts 1.5 seconds past any stop that skips
             // StopFlight.
             _fallProtectionUntil = Time.time + 1.5f;

@@ -166,7 +166,7 @@ namespace CharacterProgressionMod.Skills
                 // result between 9 and 44 degrees.
                 targetPitch = w[0] * 9f + w[1] * 33f + w[2] * 20f + w[3] * 44f + w[4] * 24f;
                 if (animation.Mode == SkyWingFlightMode.Takeoff)
-                    targetPitch = Mathf.Lerp(8f, targetPitch, SkyWingAnimationState.Smooth(animation.Age / 1.25f));
+                    targetPitch = Mathf.Lerp(8f, targetPitch, SkyWingAnimationState.Smooth(animation.Age / SkyWingAnimationState.TakeoffDuration));
                 targetBank = animation.Bank;
                 targetAnimationTravel = w[1] + w[2] * 0.45f + w[3] + w[4] * 0.6f;
                 breath = Mathf.Sin(animation.Phase * Mathf.PI * 2f)
@@ -180,12 +180,10 @@ namespace CharacterProgressionMod.Skills
             _bank = Mathf.Lerp(_bank, targetBank, rate);
             _speedFactor = Mathf.Lerp(_speedFactor, targetSpeed, rate);
             _travel = Mathf.Lerp(_travel, targetAnimationTravel, rate);
-            float lerpBank = _bank;
-            float animationTravel = _travel;
 
             // Pitch and bank are scaled by the blend, so the tilt fades in and out with the pose
             // instead of snapping.
-            _visual.localRotation = _restRotation * Quaternion.Euler(_pitch * _blend, 0f, lerpBank * _blend);
+            _visual.localRotation = _restRotation * Quaternion.Euler(_pitch * _blend, 0f, _bank * _blend);
             // A small offset of the visual only, never of the player controller.
             _visual.localPosition = _restPosition + new Vector3(0f,
                 breath, Mathf.Lerp(0.015f, 0.075f, _speedFactor) * _blend);
@@ -206,9 +204,9 @@ namespace CharacterProgressionMod.Skills
 
             // Offsets multiply onto the current local rotation and are blended from identity, so
             // at zero blend they add nothing.
-            ApplyOffset(_spine, new Vector3(-5f, 0f, lerpBank * 0.18f), _blend);
-            ApplyOffset(_chest, new Vector3(-4f, 0f, lerpBank * 0.14f), _blend);
-            if (!defenseOwnsArms) ApplyOffset(_head, new Vector3(-_pitch * 0.32f, 0f, -lerpBank * 0.2f), _blend);
+            ApplyOffset(_spine, new Vector3(-5f, 0f, _bank * 0.18f), _blend);
+            ApplyOffset(_chest, new Vector3(-4f, 0f, _bank * 0.14f), _blend);
+            if (!defenseOwnsArms) ApplyOffset(_head, new Vector3(-_pitch * 0.32f, 0f, -_bank * 0.2f), _blend);
             if (!defenseOwnsArms)
             {
                 ApplyOffset(_leftUpperArm, new Vector3(12f, -12f, -27f), _blend);
@@ -235,16 +233,16 @@ namespace CharacterProgressionMod.Skills
                 // Arm travel moves the upper arms from mostly hanging down (0.10 back) to swept
                 // back (0.70 back).
                 AlignLimb(_leftUpperArm, _leftLowerArm,
-                    (-forward * Mathf.Lerp(0.10f, 0.70f, animationTravel) - up * 0.62f - right * 0.34f).normalized,
+                    (-forward * Mathf.Lerp(0.10f, 0.70f, _travel) - up * 0.62f - right * 0.34f).normalized,
                     _blend * 0.94f);
                 AlignLimb(_rightUpperArm, _rightLowerArm,
-                    (-forward * Mathf.Lerp(0.10f, 0.70f, animationTravel) - up * 0.62f + right * 0.34f).normalized,
+                    (-forward * Mathf.Lerp(0.10f, 0.70f, _travel) - up * 0.62f + right * 0.34f).normalized,
                     _blend * 0.94f);
                 AlignLimb(_leftLowerArm, _leftHand,
-                    (-forward * Mathf.Lerp(0.10f, 0.88f, animationTravel) - up * Mathf.Lerp(0.9f, 0.34f, animationTravel) - right * 0.12f).normalized,
+                    (-forward * Mathf.Lerp(0.10f, 0.88f, _travel) - up * Mathf.Lerp(0.9f, 0.34f, _travel) - right * 0.12f).normalized,
                     _blend * 0.9f);
                 AlignLimb(_rightLowerArm, _rightHand,
-                    (-forward * Mathf.Lerp(0.10f, 0.88f, animationTravel) - up * Mathf.Lerp(0.9f, 0.34f, animationTravel) + right * 0.12f).normalized,
+                    (-forward * Mathf.Lerp(0.10f, 0.88f, _travel) - up * Mathf.Lerp(0.9f, 0.34f, _travel) + right * 0.12f).normalized,
                     _blend * 0.9f);
             }
             AlignLimb(_leftUpperLeg, _leftLowerLeg, (-up * 0.82f - forward * 0.38f - right * 0.05f).normalized, _blend * 0.88f);

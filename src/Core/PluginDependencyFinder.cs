@@ -11,7 +11,7 @@ internal static class PluginDependencyFinder
     /// </summary>
     public static bool CanFind(string pluginGuid)
     {
-        return (from x in Chainloader.PluginInfos.Values where x.Metadata.GUID == pluginGuid select x).Any();
+        return (from plugin in Chainloader.PluginInfos.Values where plugin.Metadata.GUID == pluginGuid select plugin).Any();
     }
 
     public static class Guids

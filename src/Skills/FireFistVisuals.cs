@@ -1,6 +1,3 @@
-using BepInEx.Configuration;
-using CharacterProgressionMod.Core;
-using HarmonyLib;
 using UnityEngine;
 
 namespace CharacterProgressionMod.Skills

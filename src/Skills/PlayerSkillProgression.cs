@@ -107,7 +107,7 @@ public sealed class PlayerSkillProgression : MonoBehaviour
     }
 
     /// <summary>
-    /// Restores savestation/legacy data before the normal Player.Load() stat pipeline resumes.
+    /// Restores saved or legacy data before the normal Player.Load() stat pipeline resumes.
     /// </summary>
     public void CompletePlayerDataLoad()
     {
@@ -121,7 +121,7 @@ public sealed class PlayerSkillProgression : MonoBehaviour
 
     /// <summary>
     /// Captures the in-memory values before Player.Save() writes character data.
-    /// Prevents empty startup states from overwriting loaded savestation values.
+    /// Prevents empty startup states from overwriting loaded saved values.
     /// </summary>
     public void PrepareForPlayerSave()
     {

@@ -1,7 +1,3 @@
-using CharacterProgressionMod.Core;
-using Jotunn.Managers;
-using UnityEngine;
-
 namespace CharacterProgressionMod.Skills
 {
     /// <summary>
